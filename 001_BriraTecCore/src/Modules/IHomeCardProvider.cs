@@ -1,0 +1,9 @@
+namespace BriraTec.Core.Modules;
+
+/// <summary>
+/// Provides one card describing the module on the home page.
+/// </summary>
+public interface IHomeCardProvider
+{
+    HomeCardInfo GetHomeCard();
+}
