@@ -6,8 +6,12 @@ namespace BriraTec.Modules.Launcher;
 public enum LauncherKind
 {
     /// <summary>
-    /// Only two kinds exist; code switching on this enum needs a new branch if a kind is added.
+    /// Command runs through cmd /c start; every other kind opens through the shell.
     /// </summary>
     Shell,
     Command,
+    App,
+    File,
+    Web,
+    Alias,
 }

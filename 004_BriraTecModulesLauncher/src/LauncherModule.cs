@@ -7,8 +7,6 @@ using System.Windows.Media.Imaging;
 
 namespace BriraTec.Modules.Launcher;
 
-public enum LauncherKind { App, File, Command, Web, Alias }
-
 /// <summary>一条自定义启动条目：别名 → 目标路径 / 网址 / 命令。目标可以是文件夹。</summary>
 public sealed record LauncherAlias(string Name, string Keys, string Target, string Comment = "")
 {

@@ -8,6 +8,7 @@ using System.Windows.Media.Imaging;
 using RapidOcrNet;
 using SkiaSharp;
 using BriraTec.Core.Modules;
+using OcrResult = BriraTec.Core.Modules.OcrResult;
 
 namespace BriraTec.Modules.Ocr;
 

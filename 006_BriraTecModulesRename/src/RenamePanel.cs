@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.Win32;
-using BriraTec.Core.Messaging;
-using BriraTec.Core.ScanReports;
 
 namespace BriraTec.Modules.Rename;
 
@@ -15,14 +13,4 @@ public enum CaseMode
     Upper,
     Lower,
     Title
-}
-
-public enum RenameStatus
-{
-    Ready,
-    NoChange,
-    InvalidName,
-    TargetExists,
-    DuplicateTarget,
-    SourceMissing
 }

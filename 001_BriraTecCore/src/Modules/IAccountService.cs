@@ -5,9 +5,9 @@ namespace BriraTec.Core.Modules;
 /// </summary>
 public interface IAccountService
 {
-    MembershipInfo? CurrentMembership { get; }
+    MembershipInfo CurrentMembership { get; }
     bool IsLoggedIn { get; }
-    string Username { get; }
+    string? Username { get; }
     bool NeedsProfileCompletion { get; }
     string ProfileCompletionMessage { get; }
     IReadOnlyList<string> Features { get; }
@@ -17,7 +17,7 @@ public interface IAccountService
     /// </summary>
     bool HasFeature(string feature);
     string DeviceId { get; }
-    string Token { get; }
+    string? Token { get; }
     string ServerUrl { get; }
     bool IsOnline { get; }
     bool SyncEnabled { get; }
@@ -38,11 +38,11 @@ public interface IAccountService
     /// <summary>
     /// Returns structured profile data instead of a message.
     /// </summary>
-    Task<AccountProfileInfo> GetProfileAsync();
+    Task<AccountProfileInfo?> GetProfileAsync();
     Task<string> UpdateProfileAsync(string username, string phone, string nickname, string gender, string birthday, string region);
     Task<string> ChangePasswordAsync(string currentPassword, string newPassword);
     void Logout();
-    Task<AccountDeviceList> GetDevicesAsync();
+    Task<AccountDeviceList?> GetDevicesAsync();
     Task<string> RevokeDeviceAsync(string deviceId);
     Task<string> ForgetDeviceAsync(string deviceId);
     /// <summary>

@@ -53,5 +53,5 @@ public abstract class ModuleBase : IBriraTecModule
     public int Order => ModuleAttribute.Order;
 
     public abstract void Initialize(IModuleHost host);
-    public abstract object CreateMainView();
+    public abstract object? CreateMainView();
 }

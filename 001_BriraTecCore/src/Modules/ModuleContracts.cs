@@ -10,23 +10,7 @@ public interface IBriraTecModule
     string Version { get; }
     int Order { get; }
     void Initialize(IModuleHost host);
-    object CreateMainView();
-}
-
-/// <summary>
-/// Services a module receives in Initialize, used to register its home card and tab pages.
-/// </summary>
-public interface IModuleHost
-{
-    string DataDirectory { get; }
-    ISettingsService Settings { get; }
-    ILogger Logger { get; }
-
-    void RegisterHomeCard(IBriraTecModule module, HomeCardInfo card);
-    void RegisterTabPage(IBriraTecModule module, string tabKey, string title, object content);
-
-    /// <summary>当前窗口的选中文本（无选中或无法获取时返回 null）</summary>
-    string? GetSelectedTextFromWindow(nint hwnd);
+    object? CreateMainView();
 }
 
 /// <summary>
