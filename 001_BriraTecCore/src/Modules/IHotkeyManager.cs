@@ -14,9 +14,10 @@ public interface IHotkeyManager
     IReadOnlyList<string> FailedBindingIds { get; }
 
     /// <summary>
-    /// Returns false when registration fails; the id is then listed in FailedBindingIds.
+    /// Returns false when registration fails; the id is then listed in FailedBindingIds. Without a
+    /// key the binding is listed but not bound until the user sets one.
     /// </summary>
-    bool Register(string id, string displayName, ModifierKeys defaultModifiers, Key defaultKey);
+    bool Register(string id, string displayName, ModifierKeys defaultModifiers = ModifierKeys.None, Key defaultKey = Key.None);
     /// <summary>
     /// Changes an existing binding to a new combination; check the result.
     /// </summary>
