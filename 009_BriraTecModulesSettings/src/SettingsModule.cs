@@ -5,10 +5,10 @@ namespace BriraTec.Modules.Settings;
 
 [BriraTecModule(
     id: "settings",
-    displayName: "设置",
-    summary: "热键与基础设置",
+    name: "设置",
+    description: "热键与基础设置",
     version: "0.1.0",
-    sortOrder: 100,
+    order: 100,
     Order = 99)]
 public sealed class SettingsModule : ModuleBase
 {
