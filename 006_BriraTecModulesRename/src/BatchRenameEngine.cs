@@ -77,7 +77,7 @@ public static class BatchRenameEngine
         // 4. 去首尾
         if (options.TrimStart > 0 && name.Length > 0)
             name = name.Length > options.TrimStart ? name[options.TrimStart..] : "";
-        // Trims apply in sequence: "abcdef" with TrimStart 2 and TrimEnd 3 gives "cd"; a trim at
+        // Trims apply in sequence: "abcdef" with TrimStart 2 and TrimEnd 3 gives "c"; a trim at
         // least as long as the name empties it.
         if (options.TrimEnd > 0 && name.Length > 0)
             name = name.Length > options.TrimEnd ? name[..^options.TrimEnd] : "";
