@@ -36,7 +36,7 @@ public sealed class LocalRapidOcrProvider : IOcrProvider, IDisposable
         _ => "本地 RapidOCR（中文）",
     };
 
-    public bool IsAvailable => _models.IsReady;
+    public bool IsAvailable => _models.TryGetPaths(Language, out _, out _, out _, out _);
     public RapidOcrModelManager Models => _models;
 
     public OcrLanguage Language { get; private set; }
@@ -50,6 +50,12 @@ public sealed class LocalRapidOcrProvider : IOcrProvider, IDisposable
         // pair one language with another's models.
         lock (_sync)
         {
+            // A language whose models are incomplete is refused and the current one kept, as the
+            // module keeps its own Language then.
+            if (!_models.TryGetPaths(language, out _, out _, out _, out _))
+            {
+                return false;
+            }
             // The engine is bound to one language's models, so it is dropped and rebuilt lazily on
             // the next recognition; the same language keeps it.
             if (_engine != null && Language != language)
@@ -59,9 +65,7 @@ public sealed class LocalRapidOcrProvider : IOcrProvider, IDisposable
             }
             Language = language;
             _lastError = null;
-            // Language is stored even when models are incomplete; the return value only reports
-            // readiness.
-            return _models.TryGetPaths(language, out _, out _, out _, out _);
+            return true;
         }
     }
 

@@ -61,7 +61,7 @@ public sealed class OcrModule : ModuleBase, IHomeActionProvider, IOcrService, ID
         host.Hotkeys.Register("ocr.capture", "截图识别", ModifierKeys.Alt, Key.W);
     }
 
-    public override object? CreateMainView() => null;
+    public override object? CreateMainView() => new OcrPanel(this);
 
     #region IHomeActionProvider
 

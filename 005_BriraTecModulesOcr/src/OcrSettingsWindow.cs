@@ -63,7 +63,8 @@ public partial class OcrSettingsWindow : Window
         try
         {
             var progress = new System.Progress<double>(value => DownloadProgress.Value = value);
-            var downloaded = await _ocr.DownloadModelsAsync(file => DownloadStatusText.Text = $"正在下载 {file}…", progress);
+            var downloaded = await _ocr.DownloadModelsAsync(
+                file => Dispatcher.Invoke(() => DownloadStatusText.Text = $"正在下载 {file}…"), progress);
             // A false result is reported as nothing needing download, not as a failure; failures
             // arrive as exceptions.
             DownloadStatusText.Text = downloaded ? "模型下载完成" : "没有需要下载的文件";

@@ -30,7 +30,7 @@ public sealed class RapidOcrModelManager
 
     private readonly string _modelsDirectory;
     private readonly string _bundledDirectory;
-    private readonly Func<string>? _mirrorBaseUrlProvider;
+    private readonly Func<string?>? _mirrorBaseUrlProvider;
 
     /// <summary>每个文件的下载源（按顺序尝试）：前面是官方完整路径，后面是自建镜像的站内路径。</summary>
     private static readonly (string File, long Size, string[] Sources)[] Sources =
@@ -49,7 +49,7 @@ public sealed class RapidOcrModelManager
     /// <param name="bundledDirectory">随应用打包的模型目录。</param>
     /// <param name="mirrorBaseUrlProvider">自建镜像的地址（设置里填「https://域名」），空表示不用镜像。</param>
     public RapidOcrModelManager(string modelsDirectory, string bundledDirectory,
-        Func<string>? mirrorBaseUrlProvider = null)
+        Func<string?>? mirrorBaseUrlProvider = null)
     {
         _modelsDirectory = modelsDirectory;
         _bundledDirectory = bundledDirectory;
