@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Input;
 using BriraTec.Core.Modules;
 
 namespace BriraTec.Modules.Tools;
@@ -19,7 +20,7 @@ public sealed class NetworkToolboxModule : ModuleBase, IHomeCardProvider, IWindo
     public override void Initialize(IModuleHost host)
     {
         _host = host;
-        host.Hotkeys.Register("nettools.open", "网络工具箱");
+        host.Hotkeys.Register("nettools.open", "网络工具箱", ModifierKeys.None, Key.None);
         // The handler filters by id because the host raises this event for all registered hotkeys.
         host.Hotkeys.HotkeyPressed += (_, e) =>
         {
@@ -30,14 +31,14 @@ public sealed class NetworkToolboxModule : ModuleBase, IHomeCardProvider, IWindo
     public override object? CreateMainView() => null;
 
     public HomeCardInfo GetHomeCard() => new(
-        Emoji: "🛰",
+        Icon: "🛰",
         Title: "网络工具箱",
-        Subtitle: "看网卡 / 查端口占用 / 连通性诊断 / 局域网设备",
+        Description: "看网卡 / 查端口占用 / 连通性诊断 / 局域网设备",
         Order: 9,
-        BrushColor: "#FF10B981",
-        Badge: "系统",
-        WindowClass: "",
-        DemoSource: "");
+        Color: "#FF10B981",
+        Category: "系统",
+        Hotkey: "",
+        Glyph: "");
 
     /// <summary>
     /// At most one window exists; a call while it is open restores it from minimized and brings it

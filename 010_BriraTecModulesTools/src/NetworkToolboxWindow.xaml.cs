@@ -113,9 +113,9 @@ public partial class NetworkToolboxWindow : Window
         var rows = await Task.Run(NetworkProbe.Adapters);
         AdapterList.ItemsSource = rows;
 
-        // The status and "—" strings must equal what NetworkProbe.Adapters writes, or no adapter
-        // counts as connected.
-        var connected = rows.Where(r => r.Status == "已连接" && r.Ipv4 != "—").ToList();
+        // The status, "—" and type strings must equal what NetworkProbe.Adapters writes, or no
+        // adapter counts as connected. Loopback is always up, so it is left out of the count.
+        var connected = rows.Where(r => r.Status == "已连接" && r.Ipv4 != "—" && r.Type != "Loopback").ToList();
         var ips = connected.Select(r => r.Ipv4).ToList();
         OverviewSummary.Text = connected.Count == 0
             ? $"本机名 {Dns.GetHostName()}：没有已连接的网络（笔记本可能没插网线也没连 Wi-Fi）"
@@ -404,7 +404,7 @@ public partial class NetworkToolboxWindow : Window
         var sb = new StringBuilder();
         sb.AppendLine($"局域网在线设备（{DateTime.Now:yyyy-MM-dd HH:mm:ss}，共 {rows.Count} 台）");
         // Columns are tab separated so the text pastes into a spreadsheet as columns.
-        sb.AppendLine("IP 地址\t\tMAC 地址\t\t延迟\t\t设备名");
+        sb.AppendLine("IP 地址\tMAC 地址\t延迟\t设备名");
         foreach (var r in rows)
         {
             sb.AppendLine($"{r.Ip}\t{r.Mac}\t{r.Delay}\t{r.Host}");
