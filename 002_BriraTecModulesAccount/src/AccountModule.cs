@@ -113,8 +113,8 @@ public sealed class AccountModule : ModuleBase, IAccountService, IDisposable
         _host = host;
         host.Account = this;
 
-        // 服务器地址为内置常量；仅在设置值不一致时回写一次。
-        _serverUrl = DefaultServerUrl;
+        // 服务器地址取自设置（空值或旧的本地占位地址回退为默认地址）；仅在设置值不一致时回写一次。
+        _serverUrl = NormalizeServerUrl(host.Settings.Get("account", KeyServerUrl, "") ?? "");
         if (!string.Equals(host.Settings.Get("account", KeyServerUrl, ""), _serverUrl, StringComparison.Ordinal))
             host.Settings.Set("account", KeyServerUrl, _serverUrl);
 
@@ -513,6 +513,12 @@ public sealed class AccountModule : ModuleBase, IAccountService, IDisposable
             if (response is null) { MarkOffline(); return "无法连接服务器"; }
             if (response.Code == 401) { EndSession(); return "登录状态已失效，请重新登录"; }
             if (response.Code != 0) { MarkReachable(); return response.Message ?? "下线失败"; }
+            // 下线的是本机：服务端已作废本机令牌，本机随即退出登录。
+            if (string.Equals(deviceId, _deviceId, StringComparison.Ordinal))
+            {
+                EndSession();
+                return "本机已下线，请重新登录";
+            }
             MarkVerified();
             return "该设备已下线";
         }

@@ -36,27 +36,13 @@ public static class ErrorReporter
         string kind, string? source, string message, string? stack = null, string? token = null)
     {
         if (string.IsNullOrWhiteSpace(serverUrl)) return Task.FromResult(false);
-        return SendCoreAsync(serverUrl, appVersion, deviceId, username, kind, source, message, stack, token);
+        return PostAsync(serverUrl, appVersion, deviceId, username, kind, source, message, stack, token);
     }
 
-    private static async Task<bool> SendCoreAsync(string serverUrl, string appVersion, string deviceId, string? username,
-        string kind, string? source, string message, string? stack, string? token)
-    {
-        try
-        {
-            // PostAsync swallows its own errors, so this returns true even when the post fails;
-            // false comes only from a null or blank URL.
-            await PostAsync(serverUrl, appVersion, deviceId, username, kind, source, message, stack, token)
-                .ConfigureAwait(false);
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
-    private static async Task PostAsync(string serverUrl, string appVersion, string deviceId, string? username,
+    /// <summary>
+    /// Never throws: a non-success status or any failure gives false.
+    /// </summary>
+    private static async Task<bool> PostAsync(string serverUrl, string appVersion, string deviceId, string? username,
         string kind, string? source, string message, string? stack, string? token)
     {
         try
@@ -83,11 +69,12 @@ public static class ErrorReporter
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             }
             using var resp = await Http.SendAsync(request).ConfigureAwait(false);
-            _ = resp.IsSuccessStatusCode; // 响应体忽略
+            return resp.IsSuccessStatusCode; // 响应体忽略
         }
         catch
         {
             // 上报失败不影响主流程
+            return false;
         }
     }
 
