@@ -519,7 +519,7 @@ public partial class EditorWindow : Window
 
     internal void OnToolChanged(object sender, RoutedEventArgs e)
     {
-        CancelTextInput();
+        CommitActiveTextInput();
         // This event can fire during InitializeComponent of the toolbar, before _toolbar is
         // assigned.
         if (_toolbar?.ToolPen == null)
@@ -588,7 +588,7 @@ public partial class EditorWindow : Window
 
     internal void DeactivateTool()
     {
-        CancelTextInput();
+        CommitActiveTextInput();
         _tool = EditorTool.None;
         Status("已取消工具：左键可以拖动图片，空格重新打开功能区");
     }
@@ -668,7 +668,7 @@ public partial class EditorWindow : Window
             return;
         }
 
-        CancelTextInput();
+        CommitActiveTextInput();
         var point = e.GetPosition(ShapeLayer);
         // The first click of a double click has already run the tool action, for example placing a
         // badge or opening a text box. The second click redirects to editing whatever is under the
@@ -1448,18 +1448,17 @@ public partial class EditorWindow : Window
 
     /// <summary>
     /// Swaps each patch's rectangle with the stored pixels and pushes what was there onto the
-    /// opposite stack, so undo and redo are the same operation run in either direction. The stride
-    /// passed to CopyPixels is the full bitmap row width, but WritePixels uses the patch width
-    /// because patch buffers are packed tightly.
+    /// opposite stack, so undo and redo are the same operation run in either direction. Patch
+    /// buffers are packed tightly, so both CopyPixels and WritePixels use the patch's own row width
+    /// as the stride.
     /// </summary>
     private void ApplyPatches(List<BitmapPatch> patches, Stack<List<BitmapPatch>> inverse)
     {
-        var stride = _editable!.PixelWidth * 4;
         var current = new List<BitmapPatch>(patches.Count);
         foreach (var patch in patches)
         {
             var piece = new byte[patch.Pixels.Length];
-            _editable.CopyPixels(patch.Rect, piece, stride, 0);
+            _editable!.CopyPixels(patch.Rect, piece, patch.Rect.Width * 4, 0);
             current.Add(new BitmapPatch(patch.Rect, piece));
             _editable.WritePixels(patch.Rect, patch.Pixels, patch.Rect.Width * 4, 0);
         }

@@ -6,8 +6,8 @@ namespace BriraTec.Core.Annotate;
 
 public enum ArrowPreset
 {
-    Classic,
-    Bold,
+    Standard,
+    DoubleHeaded,
 }
 
 /// <summary>
