@@ -27,6 +27,8 @@ public sealed class ScreenshotModule : ModuleBase, IHomeActionProvider, IScreens
             "常用", 3, "", "#FFF59E0B", PinClipboardAsync, "");
         yield return new HomeActionInfo("📐", "自定义尺寸截图", "按宽高或模板截取固定大小的区域，可延迟开始",
             "常用", 4, "", "#FF10B981", CustomCaptureAsync, "");
+        yield return new HomeActionInfo("🖥️", "全屏截图", "截取整个屏幕，截好直接标注",
+            "常用", 5, "", "#FF6366F1", FullScreenAndEditAsync, "");
     }
 
     private async Task CaptureAndEditAsync()
@@ -34,6 +36,11 @@ public sealed class ScreenshotModule : ModuleBase, IHomeActionProvider, IScreens
         // 截图本身不开编辑器，由调用方决定。
         var image = await CaptureAsync();
         if (image is not null) await OpenEditorAsync(image);
+    }
+
+    private async Task FullScreenAndEditAsync()
+    {
+        if (await CaptureFullScreenAsync() is { } image) await OpenEditorAsync(image);
     }
 
     private async Task PinClipboardAsync()
