@@ -120,8 +120,8 @@ public sealed class SearchModule : ModuleBase, IHomeCardProvider, IWindowModule,
     }
 
     public HomeCardInfo GetHomeCard() => new(
-        Icon: "🔍", Title: "文件搜索", Subtitle: "统一条件筛选与文件预览",
-        Shortcut: 2, AccentColor: "#FF10B981", Tag: "文件");
+        Icon: "🔍", Title: "文件搜索", Description: "统一条件筛选与文件预览",
+        Order: 2, Color: "#FF10B981", Category: "文件");
 
     // ===== 配置 =====
     public bool IncludeNetworkDrives => _host?.Settings.Get<bool>("search", "includeNetwork", false) ?? false;
