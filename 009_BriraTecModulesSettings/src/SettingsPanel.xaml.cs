@@ -17,6 +17,7 @@ public partial class SettingsPanel : UserControl
         _host = host;
         InitializeComponent();
         Refresh();
+        // TryApply 和 ReapplyAll 之后列表也靠这个事件刷新
         _host.Hotkeys.RegistrationStateChanged += (_, _) => Refresh();
         // OnThemeChecked 只应用与当前不同的主题，这里的初始勾选不会再次应用
         (_host.Theme.CurrentTheme switch
@@ -64,7 +65,6 @@ public partial class SettingsPanel : UserControl
         StatusText.Text = _host.Hotkeys.TryApply(row.Id, modifiers, key)
             ? $"「{row.DisplayName}」已设为 {combination}。"
             : $"{combination} 已被占用，「{row.DisplayName}」未更改。";
-        Refresh();
     }
 
     private void OnReapplyClick(object sender, RoutedEventArgs e)
@@ -72,7 +72,6 @@ public partial class SettingsPanel : UserControl
         _host.Hotkeys.ReapplyAll();
         var failed = _host.Hotkeys.FailedBindingIds.Count;
         StatusText.Text = failed == 0 ? "全部热键已注册。" : $"仍有 {failed} 个热键未能注册（组合键可能已被占用）。";
-        Refresh();
     }
 
     private void OnThemeChecked(object sender, RoutedEventArgs e)

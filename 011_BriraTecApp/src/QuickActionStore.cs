@@ -34,9 +34,9 @@ public sealed class QuickActionStore(IModuleHost host) : IQuickActionBridge
     {
         if (!FeatureGate.Ensure(AccountFeatures.QuickActions, Application.Current?.MainWindow))
             return (false, $"「{AccountFeatures.DisplayName(AccountFeatures.QuickActions)}」需要开通会员。");
-        if (ContainsTarget(draft.Target))
-            return (false, "已在快捷功能中：" + draft.Title);
         var list = Load().ToList();
+        if (Contains(list, draft.Target))
+            return (false, "已在快捷功能中：" + draft.Title);
         list.Add(draft);
         try
         {
@@ -50,8 +50,10 @@ public sealed class QuickActionStore(IModuleHost host) : IQuickActionBridge
         return (true, "已添加到快捷功能：" + draft.Title);
     }
 
-    public bool ContainsTarget(string target) =>
-        Load().Any(d => string.Equals(d.Target, target, StringComparison.OrdinalIgnoreCase));
+    public bool ContainsTarget(string target) => Contains(Load(), target);
+
+    private static bool Contains(IEnumerable<QuickActionDraft> drafts, string target) =>
+        drafts.Any(d => string.Equals(d.Target, target, StringComparison.OrdinalIgnoreCase));
 
     public event EventHandler? Changed;
 
