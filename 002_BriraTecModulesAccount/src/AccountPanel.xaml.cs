@@ -57,6 +57,8 @@ public partial class AccountPanel : UserControl
         {
             Refresh();
             _ = RefreshDevicesAsync();
+            // A relogin may be another user: the profile boxes are read again for the new account.
+            _ = RefreshProfileAsync();
         };
         var sync = _module.Host?.CloudSync;
         if (sync != null)

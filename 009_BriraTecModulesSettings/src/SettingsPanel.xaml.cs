@@ -51,6 +51,9 @@ public partial class SettingsPanel : UserControl
 
     private void OnHotkeyBoxKeyDown(object sender, KeyEventArgs e)
     {
+        // 没有 Ctrl、Alt、Shift 或 Win 的按键不作热键，Tab、Esc 照常交给窗口
+        var modifiers = Keyboard.Modifiers;
+        if (modifiers == ModifierKeys.None) return;
         e.Handled = true;
         // 按住 Alt 时 WPF 报告 Key.System，真实按键在 SystemKey
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
@@ -60,7 +63,6 @@ public partial class SettingsPanel : UserControl
             return;
 
         var row = (HotkeyRow)((FrameworkElement)sender).DataContext;
-        var modifiers = Keyboard.Modifiers;
         var combination = Describe(modifiers, key);
         StatusText.Text = _host.Hotkeys.TryApply(row.Id, modifiers, key)
             ? $"「{row.DisplayName}」已设为 {combination}。"

@@ -27,8 +27,10 @@ public partial class App : Application
         Directory.CreateDirectory(dataDirectory);
         var logger = new FileLogger(dataDirectory);
         DispatcherUnhandledException += OnDispatcherUnhandledException;
+        // The process ends when this handler returns, so it alone waits a few seconds for the report.
         AppDomain.CurrentDomain.UnhandledException += (_, args) =>
-            Report("crash", args.ExceptionObject as Exception ?? new Exception(args.ExceptionObject?.ToString()));
+            Report("crash", args.ExceptionObject as Exception ?? new Exception(args.ExceptionObject?.ToString()))
+                .Wait(TimeSpan.FromSeconds(3));
         TaskScheduler.UnobservedTaskException += (_, args) =>
         {
             args.SetObserved();
@@ -90,8 +92,14 @@ public partial class App : Application
         _loginWindow.Show();
     }
 
+    /// <summary>While the login window is open it is brought forward instead; the main window waits for a login.</summary>
     internal void ShowMain()
     {
+        if (_loginWindow is not null)
+        {
+            _loginWindow.Activate();
+            return;
+        }
         if (_mainWindow is null)
         {
             _mainWindow = new MainWindow(_host!, _modules);
@@ -123,11 +131,11 @@ public partial class App : Application
     }
 
     /// <summary>Logs the exception and sends it to the account server.</summary>
-    private void Report(string kind, Exception ex)
+    private Task Report(string kind, Exception ex)
     {
         _host?.Logger.Error($"未处理的异常（{kind}）", ex);
         var account = _host?.Account;
-        _ = ErrorReporter.ReportAsync(account?.ServerUrl, AppVersion, account?.DeviceId ?? "", account?.Username,
+        return ErrorReporter.ReportAsync(account?.ServerUrl, AppVersion, account?.DeviceId ?? "", account?.Username,
             kind, ex.Source, ex.Message, ex.ToString(), account?.Token);
     }
 }
