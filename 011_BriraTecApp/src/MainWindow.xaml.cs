@@ -66,11 +66,12 @@ public partial class MainWindow : Window
         HomePanel.Children.Clear();
         foreach (var group in items.OrderBy(i => i.Order).GroupBy(i => i.Category))
         {
-            HomePanel.Children.Add(new TextBlock
+            var header = new TextBlock
             {
-                Text = group.Key, FontSize = 16, FontWeight = FontWeights.SemiBold, Margin = new Thickness(4, 12, 0, 8),
-                Foreground = (Brush)FindResource("TextPrimary")
-            });
+                Text = group.Key, FontSize = 16, FontWeight = FontWeights.SemiBold, Margin = new Thickness(4, 12, 0, 8)
+            };
+            header.SetResourceReference(TextBlock.ForegroundProperty, "TextPrimary");
+            HomePanel.Children.Add(header);
             var wrap = new WrapPanel();
             foreach (var item in group) wrap.Children.Add(CreateCard(item));
             HomePanel.Children.Add(wrap);
