@@ -25,18 +25,22 @@ public partial class OcrPanel : UserControl
         Loaded += (_, _) =>
         {
             QuotaText.Text = _module.GetQuotaText();
-            // Combo index order must match the XAML items: 0 Chinese, 1 English, 2 Mixed; any
-            // other language falls back to index 0.
-            LanguageCombo.SelectedIndex = _module.Language switch
-            {
-                OcrLanguage.English => 1,
-                OcrLanguage.Mixed => 2,
-                _ => 0,
-            };
+            SelectLanguageInUse();
             UpdateLanguageHint();
             RefreshModelStatus();
         };
     }
+
+    /// <summary>
+    /// Combo index order must match the XAML items: 0 Chinese, 1 English, 2 Mixed; any other
+    /// language falls back to index 0.
+    /// </summary>
+    private void SelectLanguageInUse() => LanguageCombo.SelectedIndex = _module.Language switch
+    {
+        OcrLanguage.English => 1,
+        OcrLanguage.Mixed => 2,
+        _ => 0,
+    };
 
     private void OnLanguageChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -141,9 +145,15 @@ public partial class OcrPanel : UserControl
         finally
         {
             DownloadModelsButton.IsEnabled = true;
-            // The model status is refreshed only on success; after a failure the failure message
-            // stays visible.
-            if (ok) RefreshModelStatus();
+            // Only on success: the language picked while its models were missing is applied, or the
+            // combo goes back to the one in use if it is still refused, and the model status is
+            // refreshed. After a failure the failure message stays visible.
+            if (ok)
+            {
+                OnLanguageChanged(LanguageCombo, null!);
+                SelectLanguageInUse();
+                RefreshModelStatus();
+            }
         }
     }
 

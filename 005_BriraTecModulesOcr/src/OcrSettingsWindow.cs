@@ -76,6 +76,12 @@ public partial class OcrSettingsWindow : Window
         finally
         {
             DownloadProgress.Visibility = Visibility.Collapsed;
+            // The language picked while its models were missing is tried again; if it is still
+            // refused, the combo goes back to the language in use.
+            OnLanguageChanged(LanguageCombo, null!);
+            _loading = true;
+            LanguageCombo.SelectedItem = _ocr.LanguageName;
+            _loading = false;
             // The status is refreshed in every case so the missing list and download button
             // reflect whatever was saved.
             RefreshModelStatus();

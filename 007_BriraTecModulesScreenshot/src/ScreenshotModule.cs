@@ -54,7 +54,7 @@ public sealed class ScreenshotModule : ModuleBase, IHomeActionProvider, IScreens
         var dialog = new CustomCaptureWindow(_host);
         if (dialog.ShowDialog() != true || dialog.Request is not { } request) return;
         await Task.Delay(TimeSpan.FromSeconds(request.DelaySeconds));
-        var image = await CaptureOverlay.RunAsync(new Size(request.Width, request.Height));
+        var image = await WithoutMainWindowAsync(() => CaptureOverlay.RunAsync(new Size(request.Width, request.Height)));
         if (image is not null) await OpenEditorAsync(image);
     }
 
@@ -62,14 +62,35 @@ public sealed class ScreenshotModule : ModuleBase, IHomeActionProvider, IScreens
 
     #region IScreenshotService
 
-    public Task<CapturedImage?> CaptureAsync() => CaptureOverlay.RunAsync(null);
+    public Task<CapturedImage?> CaptureAsync() => WithoutMainWindowAsync(() => CaptureOverlay.RunAsync(null));
 
-    public Task<CapturedImage?> CaptureFullScreenAsync() =>
+    public Task<CapturedImage?> CaptureFullScreenAsync() => WithoutMainWindowAsync(() =>
         Task.FromResult<CapturedImage?>(new CapturedImage
         {
             Image = ScreenCapture.GrabVirtualScreen(),
             ScreenBounds = ScreenCapture.VirtualScreen,
-        });
+        }));
+
+    /// <summary>
+    /// Runs a capture with BriraTec's main window hidden, so the window is not in the picture; it
+    /// comes back once the capture ends or is cancelled. Skipped when the window isn't on screen.
+    /// </summary>
+    private static async Task<CapturedImage?> WithoutMainWindowAsync(Func<Task<CapturedImage?>> capture)
+    {
+        var window = Application.Current?.MainWindow;
+        if (window is not { IsVisible: true, WindowState: not WindowState.Minimized }) return await capture();
+        window.Hide();
+        // 给窗口从屏幕上消失留出时间
+        await Task.Delay(250);
+        try
+        {
+            return await capture();
+        }
+        finally
+        {
+            window.Show();
+        }
+    }
 
     public Task<CapturedImage?> PinFromClipboardAsync()
     {
