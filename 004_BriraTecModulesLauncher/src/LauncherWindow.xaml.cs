@@ -175,10 +175,12 @@ public partial class LauncherWindow : Window
                 // Clamped so Down on the last row stays on the last row; from no selection (-1) it
                 // moves to row 0.
                 ResultList.SelectedIndex = Math.Min(ResultList.Items.Count - 1, ResultList.SelectedIndex + 1);
+                ResultList.ScrollIntoView(ResultList.SelectedItem);
                 e.Handled = true;
                 break;
             case Key.Up when ResultList.Items.Count > 0:
                 ResultList.SelectedIndex = Math.Max(0, ResultList.SelectedIndex - 1);
+                ResultList.ScrollIntoView(ResultList.SelectedItem);
                 e.Handled = true;
                 break;
             case Key.Escape:

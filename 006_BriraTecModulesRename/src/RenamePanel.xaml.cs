@@ -317,11 +317,10 @@ public partial class RenamePanel : UserControl
                 _sourcePaths.Add(r.Renamed);
         }
 
+        RebuildPreview();
         StatusText.Text = failed == 0
             ? $"已重命名 {renamed} 个文件（可随时「撤销上一次」）"
             : $"成功 {renamed} 个，失败 {failed} 个";
-
-        RebuildPreview();
     }
 
     private void OnUndoClick(object sender, RoutedEventArgs e)
@@ -346,6 +345,8 @@ public partial class RenamePanel : UserControl
                 if (File.Exists(r.Renamed) && !File.Exists(r.Original))
                 {
                     File.Move(r.Renamed, r.Original);
+                    _sourcePaths.Remove(r.Renamed);
+                    _sourcePaths.Add(r.Original);
                     undone++;
                 }
                 else
@@ -359,10 +360,9 @@ public partial class RenamePanel : UserControl
             }
         }
 
+        RebuildPreview();
         StatusText.Text = skipped == 0
             ? $"已撤销，恢复 {undone} 个文件的原名称"
             : $"已恢复 {undone} 个，跳过 {skipped} 个（文件已变动）";
-
-        RebuildPreview();
     }
 }

@@ -218,7 +218,8 @@ public partial class NetworkToolboxWindow : Window
 
     private static bool Matches(PortRow row, string word)
     {
-        return row.Local.Contains(word, StringComparison.OrdinalIgnoreCase)
+        return row.Protocol.Contains(word, StringComparison.OrdinalIgnoreCase)
+               || row.Local.Contains(word, StringComparison.OrdinalIgnoreCase)
                || row.Remote.Contains(word, StringComparison.OrdinalIgnoreCase)
                || row.State.Contains(word, StringComparison.OrdinalIgnoreCase)
                || row.Pid.Contains(word, StringComparison.OrdinalIgnoreCase)

@@ -79,7 +79,7 @@ public sealed class AccountStore
     public static object Profile(User u) => new
     {
         userId = u.Id, username = u.Username, phone = u.Phone, nickname = u.Nickname, gender = u.Gender,
-        birthday = u.Birthday, region = u.Region, profileComplete = u.Phone.Length > 0 && u.Nickname.Length > 0,
+        birthday = u.Birthday, region = u.Region, profileComplete = u.Phone.Length > 0,
         createdAt = u.CreatedAt, lastLoginAt = u.LastLoginAt
     };
 

@@ -68,6 +68,8 @@ public class AccountJobTests(AccountServerFixture server) : IClassFixture<Accoun
         Assert.StartsWith("登录成功", await module.LoginAsync(name, Password));
         Assert.False(module.NeedsLogin);
         Assert.Equal(name, module.Username);
+        // 注册时已给手机号：资料算完整，不再提示补全
+        Assert.False(module.NeedsProfileCompletion);
     }
 
     [Fact]
