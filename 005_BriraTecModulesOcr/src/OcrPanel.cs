@@ -44,7 +44,7 @@ public partial class OcrPanel : UserControl
 
     private void OnLanguageChanged(object sender, SelectionChangedEventArgs e)
     {
-        // Same index mapping as in the Loaded handler, read in reverse; an index of -1 (no
+        // Same index mapping as in SelectLanguageInUse, read in reverse; an index of -1 (no
         // selection) also maps to Chinese.
         var language = LanguageCombo.SelectedIndex switch
         {
