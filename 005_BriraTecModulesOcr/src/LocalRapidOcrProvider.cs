@@ -87,9 +87,20 @@ public sealed class LocalRapidOcrProvider : IOcrProvider, IDisposable
             try
             {
                 using var skBitmap = ToSkBitmap(width, height, pixels);
-                var output = engine.Detect(skBitmap, RapidOcrOptions.Default);
-                // Whitespace-only output counts as no text and is reported as a failure.
-                var text = output.StrRes?.Trim() ?? "";
+                string text;
+                // Detect runs under the lock, so SetLanguage or Dispose cannot dispose the engine
+                // while it is in use; the engine is fetched again because it may have been
+                // replaced since the call started.
+                lock (_sync)
+                {
+                    engine = GetOrCreateEngine();
+                    if (engine == null)
+                    {
+                        return new OcrResult { Success = false, Error = _lastError ?? "本地 OCR 引擎未就绪" };
+                    }
+                    // Whitespace-only output counts as no text and is reported as a failure.
+                    text = engine.Detect(skBitmap, RapidOcrOptions.Default).StrRes?.Trim() ?? "";
+                }
                 return new OcrResult
                 {
                     Success = text.Length > 0,
@@ -184,9 +195,9 @@ public sealed class LocalRapidOcrProvider : IOcrProvider, IDisposable
 
     private static SKBitmap ToSkBitmap(int width, int height, byte[] pixels)
     {
-        // Marked premultiplied; the copy below assumes the SKBitmap row bytes equal width * 4,
-        // e.g. 100 px wide gives 400 bytes per row.
-        var info = new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul);
+        // Marked unpremultiplied, as WPF's Bgra32 is straight alpha; the copy below assumes the
+        // SKBitmap row bytes equal width * 4, e.g. 100 px wide gives 400 bytes per row.
+        var info = new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
         var skBitmap = new SKBitmap(info);
         Marshal.Copy(pixels, 0, skBitmap.GetPixels(), pixels.Length);
         return skBitmap;

@@ -183,12 +183,21 @@ public partial class OcrPanel : UserControl
         if (dialog.ShowDialog() != true) return;
 
         var bitmap = new BitmapImage();
-        bitmap.BeginInit();
-        // OnLoad reads the whole file during EndInit, so the image file is not kept locked after
-        // decoding.
-        bitmap.CacheOption = BitmapCacheOption.OnLoad;
-        bitmap.UriSource = new System.Uri(dialog.FileName);
-        bitmap.EndInit();
+        try
+        {
+            bitmap.BeginInit();
+            // OnLoad reads the whole file during EndInit, so the image file is not kept locked
+            // after decoding.
+            bitmap.CacheOption = BitmapCacheOption.OnLoad;
+            bitmap.UriSource = new System.Uri(dialog.FileName);
+            bitmap.EndInit();
+        }
+        catch (System.Exception ex)
+        {
+            // A file that is not an image, or that cannot be read, is reported instead of crashing.
+            StatusText.Text = "无法读取图片：" + ex.Message;
+            return;
+        }
 
         await RunRecognizeAsync(bitmap);
     }

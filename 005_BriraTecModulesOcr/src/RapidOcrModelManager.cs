@@ -176,10 +176,15 @@ public sealed class RapidOcrModelManager
                 progress?.Report(100);
                 return;
             }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                // A cancel by the caller ends the download as a cancellation, even on the last
+                // source; a timeout still counts as that source's failure below.
+                TryDelete(temp);
+                throw;
+            }
             catch (Exception ex)
             {
-                // Catches cancellation too, so a cancelled transfer is recorded as a failure and
-                // the loop's ThrowIfCancellationRequested ends the download.
                 TryDelete(temp);
                 failures.Add(Host(url) + "：" + ex.Message);
             }
