@@ -341,8 +341,10 @@ public partial class RenamePanel : UserControl
             try
             {
                 // A file is restored only when the renamed file still exists and the original name
-                // is free, so undo never overwrites a file.
-                if (File.Exists(r.Renamed) && !File.Exists(r.Original))
+                // is free, so undo never overwrites a file. A case-only rename finds its own file
+                // under the original name, which counts as free, as it does when applying.
+                if (File.Exists(r.Renamed) && (!File.Exists(r.Original)
+                        || string.Equals(r.Original, r.Renamed, StringComparison.OrdinalIgnoreCase)))
                 {
                     File.Move(r.Renamed, r.Original);
                     _sourcePaths.Remove(r.Renamed);
