@@ -80,7 +80,7 @@ public partial class EditorWindow : Window
     /// <summary>当前显示缩放倍数（1.0 = 按原始大小显示）。</summary>
     private double _zoom = 1;
     private int _pixelWidth, _pixelHeight;
-    private Rect _screenBounds;                 // 截图覆盖的物理屏幕区域
+    private Rect _screenBounds;                 // 截图覆盖的屏幕区域（WPF 单位，与窗口坐标一致）
 
     private bool _windowDragging;
     private NativePoint _dragCursorStart;
@@ -1295,6 +1295,13 @@ public partial class EditorWindow : Window
         CommitActiveTextInput();
         if (_bitmapRedo.Count == 0)
         {
+            // Shapes are redone after bitmap steps, the reverse of the undo order.
+            if (ShapeLayer.Redo())
+            {
+                Status("已重做上一步标注");
+                return;
+            }
+
             Status("没有可重做的操作");
             return;
         }
@@ -1427,12 +1434,9 @@ public partial class EditorWindow : Window
         {
             var rtb = new RenderTargetBitmap(_width, _height, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
             rtb.Render(CanvasHost);
-            // The layer is rendered at native pixel size. When zoomed, the result is scaled by the
-            // zoom, so the exported image has the on-screen size rather than the captured size. At
-            // 50% zoom, a 1000px capture exports at 500px.
-            image = Math.Abs(_zoom - 1) < 0.001
-                ? rtb
-                : new TransformedBitmap(rtb, new ScaleTransform(_zoom, _zoom));
+            // The layer is rendered at native pixel size. The zoom sits on ZoomHost, outside
+            // CanvasHost, so the exported image keeps the captured size at any zoom.
+            image = rtb;
             error = "";
             return true;
         }
@@ -1458,6 +1462,8 @@ public partial class EditorWindow : Window
         foreach (var patch in patches)
         {
             var piece = new byte[patch.Pixels.Length];
+            // The undo byte count follows the patches as they move between the two stacks.
+            _bitmapUndoBytes += inverse == _bitmapUndo ? piece.Length : -piece.Length;
             _editable!.CopyPixels(patch.Rect, piece, patch.Rect.Width * 4, 0);
             current.Add(new BitmapPatch(patch.Rect, piece));
             _editable.WritePixels(patch.Rect, patch.Pixels, patch.Rect.Width * 4, 0);

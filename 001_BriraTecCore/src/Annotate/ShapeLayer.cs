@@ -9,12 +9,15 @@ namespace BriraTec.Core.Annotate;
 public sealed class ShapeLayer : FrameworkElement
 {
     private readonly List<ShapeBase> _shapes = new();
+    /// <summary>Shapes taken off by Undo, newest on top; a new shape or Clear empties it.</summary>
+    private readonly Stack<ShapeBase> _redo = new();
 
     public IReadOnlyList<ShapeBase> Shapes => _shapes;
 
     public void Add(ShapeBase shape)
     {
         _shapes.Add(shape);
+        _redo.Clear();
         // Every change calls InvalidateVisual, because OnRender is the only place shapes are
         // drawn.
         InvalidateVisual();
@@ -47,13 +50,26 @@ public sealed class ShapeLayer : FrameworkElement
     public void Undo()
     {
         if (_shapes.Count == 0) return;
+        _redo.Push(_shapes[^1]);
         _shapes.RemoveAt(_shapes.Count - 1);
         InvalidateVisual();
+    }
+
+    /// <summary>
+    /// Puts back the shape most recently removed by Undo; returns false when there is none.
+    /// </summary>
+    public bool Redo()
+    {
+        if (_redo.Count == 0) return false;
+        _shapes.Add(_redo.Pop());
+        InvalidateVisual();
+        return true;
     }
 
     public void Clear()
     {
         _shapes.Clear();
+        _redo.Clear();
         InvalidateVisual();
     }
 
