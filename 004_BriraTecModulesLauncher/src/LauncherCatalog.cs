@@ -635,9 +635,9 @@ public static class LauncherCatalog
                 continue;
 
             System.Collections.Generic.IEnumerable<string> lnkFiles;
-            // A folder that fails to enumerate is skipped as a whole. Only exceptions thrown by
-            // the EnumerateFiles call itself are caught here.
-            try { lnkFiles = Directory.EnumerateFiles(folder, "*.lnk", SearchOption.AllDirectories); }
+            // A folder that fails to enumerate is skipped as a whole; a subfolder the user cannot
+            // open is skipped during the walk, so it never throws inside the loop below.
+            try { lnkFiles = Directory.EnumerateFiles(folder, "*.lnk", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }); }
             catch { continue; }
 
             foreach (var lnk in lnkFiles)
