@@ -59,9 +59,11 @@ public sealed class JsonSettingsService : ISettingsService
 
     public void Set<T>(string moduleId, string key, T value)
     {
-        var root = GetModuleObject(moduleId);
         lock (_lock)
         {
+            // Fetched under the lock, so a concurrent ResetModule cannot drop the cached object
+            // between this write and SaveModule.
+            var root = GetModuleObject(moduleId);
             // Each Set rewrites the whole module file at once, so frequent writes cost a full
             // serialise every time.
             root[key] = JsonSerializer.SerializeToNode(value);
@@ -82,9 +84,9 @@ public sealed class JsonSettingsService : ISettingsService
 
     public void Remove(string moduleId, string key)
     {
-        var root = GetModuleObject(moduleId);
         lock (_lock)
         {
+            var root = GetModuleObject(moduleId);
             root.Remove(key);
             SaveModule(moduleId);
         }
