@@ -623,6 +623,9 @@ public sealed class AccountModule : ModuleBase, IAccountService, IDisposable
     {
         _token = data.Token;
         _username = data.Username;
+        // A sign-in on this machine settles the machine change, so the gate message no longer
+        // names it.
+        _machineChanged = false;
         _host?.Settings.Set("account", KeyToken, SecretProtector.Protect(data.Token));
         _host?.Settings.Set("account", KeyUsername, data.Username);
         if (data.Membership is not null)
@@ -952,6 +955,8 @@ public sealed class AccountModule : ModuleBase, IAccountService, IDisposable
 
     public void Dispose()
     {
+        _versionReportTimer?.Dispose();
+        _versionReportTimer = null;
         _client?.Dispose();
         _client = null;
     }

@@ -44,26 +44,21 @@ public partial class AccountPanel : UserControl
         InitializeComponent();
         _module = module;
         Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
     }
 
     /// <summary>
-    /// Subscriptions are added on every Loaded event and never removed, so if the control is
-    /// unloaded and loaded again, each module event runs Refresh once per load.
+    /// Subscriptions are added on every Loaded event and removed on Unloaded, so a control that is
+    /// unloaded and loaded again runs Refresh once per module event.
     /// </summary>
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
-        _module.MembershipChanged += (_, _) => Refresh();
-        _module.LoginStateChanged += (_, _) =>
-        {
-            Refresh();
-            _ = RefreshDevicesAsync();
-            // A relogin may be another user: the profile boxes are read again for the new account.
-            _ = RefreshProfileAsync();
-        };
+        _module.MembershipChanged += OnStateChanged;
+        _module.LoginStateChanged += OnLoginStateChanged;
         var sync = _module.Host?.CloudSync;
         if (sync != null)
         {
-            sync.StatusChanged += (_, _) => Refresh();
+            sync.StatusChanged += OnStateChanged;
             // The button label is the fixed prefix followed by the sync provider's Name.
             SyncNowButton.Content = "立即同步" + sync.Name;
         }
@@ -83,6 +78,24 @@ public partial class AccountPanel : UserControl
         // the _profileLoading guard turns this call into a no-op.
         _ = RefreshProfileAsync();
         _ = RefreshDevicesAsync();
+    }
+
+    private void OnUnloaded(object sender, RoutedEventArgs e)
+    {
+        _module.MembershipChanged -= OnStateChanged;
+        _module.LoginStateChanged -= OnLoginStateChanged;
+        if (_module.Host?.CloudSync is { } sync)
+            sync.StatusChanged -= OnStateChanged;
+    }
+
+    private void OnStateChanged(object? sender, EventArgs e) => Refresh();
+
+    private void OnLoginStateChanged(object? sender, EventArgs e)
+    {
+        Refresh();
+        _ = RefreshDevicesAsync();
+        // A relogin may be another user: the profile boxes are read again for the new account.
+        _ = RefreshProfileAsync();
     }
 
     private void OnTabAccountClick(object sender, RoutedEventArgs e) => SetActiveTab("account");
