@@ -17,6 +17,7 @@ public sealed class SearchModule : ModuleBase, IHomeCardProvider, IWindowModule,
     private IModuleHost? _host;
     private CancellationTokenSource? _buildCts;
     private CancellationTokenSource? _settingsDebounceCts;
+    private EventHandler<SettingsChangedEventArgs>? _settingsChanged;
     private IReadOnlyList<string> _lastRoots = Array.Empty<string>();
 
     internal IModuleHost? Host => _host;
@@ -74,7 +75,7 @@ public sealed class SearchModule : ModuleBase, IHomeCardProvider, IWindowModule,
                 _index.WarmUp(SnapshotPath);
             });
 
-        host.Settings.Changed += (_, args) =>
+        _settingsChanged = (_, args) =>
         {
             // Only the three settings that change index scope trigger a rebuild; previewEnabled,
             // history and favourites are also stored under "search" and must not.
@@ -97,6 +98,7 @@ public sealed class SearchModule : ModuleBase, IHomeCardProvider, IWindowModule,
                 catch (OperationCanceledException) { }
             }, token);
         };
+        host.Settings.Changed += _settingsChanged;
     }
 
     public override object CreateMainView() => new SearchPanel(this);
@@ -502,8 +504,12 @@ public sealed class SearchModule : ModuleBase, IHomeCardProvider, IWindowModule,
 
     public void Dispose()
     {
-        // The settings debounce source is not touched here; only the build is cancelled and
-        // released.
+        // The settings handler is detached and a pending debounced rebuild cancelled, so no
+        // rebuild starts on the disposed module.
+        if (_host is not null && _settingsChanged is not null) _host.Settings.Changed -= _settingsChanged;
+        _settingsDebounceCts?.Cancel();
+        _settingsDebounceCts?.Dispose();
+        _settingsDebounceCts = null;
         _buildCts?.Cancel();
         _buildCts?.Dispose();
         _buildCts = null;
