@@ -506,7 +506,7 @@ public sealed class SearchModule : ModuleBase, IHomeCardProvider, IWindowModule,
     {
         // The settings handler is detached and a pending debounced rebuild cancelled, so no
         // rebuild starts on the disposed module.
-        if (_host is not null && _settingsChanged is not null) _host.Settings.Changed -= _settingsChanged;
+        if (_host is not null) _host.Settings.Changed -= _settingsChanged;
         _settingsDebounceCts?.Cancel();
         _settingsDebounceCts?.Dispose();
         _settingsDebounceCts = null;
