@@ -172,8 +172,8 @@ public class AccountJobTests(AccountServerFixture server) : IClassFixture<Accoun
         Assert.NotEqual(module.Token, host.Settings.Get("account", "token", ""));
         Assert.Equal(module.Token, Start(host).Token);
 
+        // 不换设置实例：上一个模块的后台刷新正在写文件时，新实例可能读到半截的文件
         host.Settings.Set("account", "machineId", "another-machine");
-        host.ReloadSettings();
         var moved = Start(host);
         Assert.False(moved.IsLoggedIn);
         Assert.Equal("为了账号安全，请在这台电脑上重新登录。", moved.LoginGateMessage);
@@ -182,7 +182,6 @@ public class AccountJobTests(AccountServerFixture server) : IClassFixture<Accoun
         // 指纹相同但令牌是别处加密的：读作未登录，不抛异常
         host.Settings.Set("account", "token", Convert.ToBase64String(new byte[48]));
         host.Settings.Set("account", "username", name);
-        host.ReloadSettings();
         Assert.False(Start(host).IsLoggedIn);
     }
 
