@@ -114,8 +114,8 @@ public partial class AccountPanel : UserControl
         DeviceTabPanel.Visibility = tab == "device" ? Visibility.Visible : Visibility.Collapsed;
         SyncTabPanel.Visibility = tab == "sync" ? Visibility.Visible : Visibility.Collapsed;
 
-        // Despite the variable name, this brush is the background of the selected tab.
-        var inactive = (Brush)FindResource("AccentBrush");
+        // This brush is the background of the selected tab.
+        var selected = (Brush)FindResource("AccentBrush");
         var idle = (Brush)FindResource("SurfaceAltBrush");
         var primary = (Brush)FindResource("TextPrimary");
         foreach (var (button, key) in new[]
@@ -127,7 +127,7 @@ public partial class AccountPanel : UserControl
                  })
         {
             var active = key == tab;
-            button.Background = active ? inactive : idle;
+            button.Background = active ? selected : idle;
             button.Foreground = active ? Brushes.White : primary;
         }
 
