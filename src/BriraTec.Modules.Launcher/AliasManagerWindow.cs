@@ -102,11 +102,11 @@ public partial class AliasManagerWindow : Window
         // it shows.
         if (AliasList.SelectedIndex < 0) return;
         _editingIndex = AliasList.SelectedIndex;
-        var a = _list[_editingIndex];
-        NameBox.Text = a.Name;
-        KeysBox.Text = a.Keys;
-        TargetBox.Text = a.Target;
-        CommentBox.Text = a.Comment;
+        var alias = _list[_editingIndex];
+        NameBox.Text = alias.Name;
+        KeysBox.Text = alias.Keys;
+        TargetBox.Text = alias.Target;
+        CommentBox.Text = alias.Comment;
     }
 
     private void OnNewClick(object sender, RoutedEventArgs e) => ResetForm();
