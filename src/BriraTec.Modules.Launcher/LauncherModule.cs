@@ -1,116 +1,119 @@
-using System;
-using System.Diagnostics;
-using System.IO;
-using System.Text.Json.Serialization;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
+using System.Windows;
+using System.Windows.Input;
+using BriraTec.Core.Modules;
 
 namespace BriraTec.Modules.Launcher;
 
-/// <summary>一条自定义启动条目：别名 → 目标路径 / 网址 / 命令。目标可以是文件夹。</summary>
-public sealed record LauncherAlias(string Name, string Keys, string Target, string Comment = "")
+/// <summary>LauncherModule：功能检索——一步检索并打开电脑里正式可打开的功能</summary>
+[BriraTecModule("launcher", "功能检索", "一步检索并打开电脑里的程序 / 控制面板 / 系统命令", "0.2.0",
+    100, Order = 3)]
+public sealed class LauncherModule : ModuleBase, IHomeCardProvider, IWindowModule
 {
-    [JsonIgnore]
-    public string Display => (Keys.Length > 0 && !string.Equals(Keys, Name, StringComparison.OrdinalIgnoreCase)
-        ? Name + "  ·  " + Keys
-        : Name) + (Comment.Length > 0 ? "  ·  " + Comment : "");
-}
-
-public sealed class LauncherItem
-{
-    private ImageSource? _iconSource;
-    private bool _iconDecoded;
-    public string Name { get; init; } = "";
-    public string Detail { get; init; } = "";
-    public string Target { get; init; } = "";
-    public string Keywords { get; init; } = "";
-    public LauncherKind Kind { get; init; }
-    internal string IconPath { get; set; } = "";
-    internal byte[]? IconPng { get; set; }
-
     /// <summary>
-    /// First character of the name, or a bullet when the name is empty; a surrogate pair would be
-    /// cut in half here.
+    /// The same id is passed to the host settings store and compared in the Changed handler, so
+    /// both must keep the same value or alias edits stop reloading.
     /// </summary>
-    public string IconGlyph => Name.Length > 0 ? Name[..1] : "•";
+    private const string SettingsModuleId = "launcher";
+    private const string AliasesKey = "aliases";
+    private IModuleHost? _host;
+    private LauncherWindow? _window;
 
-    /// <summary>
-    /// 把图标 PNG 解码成小图给结果行。
-    /// 第一次用到才解码，之后直接用缓存。
-    /// </summary>
-    public ImageSource? IconSource
+    public override void Initialize(IModuleHost host)
     {
-        get
+        _host = host;
+        // Aliases are loaded before the settings and hotkey handlers are attached, so the catalog
+        // holds user aliases before the first search.
+        LauncherCatalog.SetUserAliases(LoadAliases(host));
+        host.Settings.Changed += (_, e) =>
         {
-            if (_iconDecoded)
+            // Only the alias key of this module reloads the catalog; every other settings change
+            // is ignored.
+            if (e.ModuleId == SettingsModuleId && e.Key == AliasesKey)
             {
-                return _iconSource;
+                LauncherCatalog.SetUserAliases(LoadAliases(host));
             }
-            // The flag is set before decoding, so a failed or empty image is tried only once and
-            // then stays null.
-            _iconDecoded = true;
-            var png = IconPng;
-            if (png is null || png.Length == 0)
+        };
+
+        // The registered id must match the string tested in HotkeyPressed, or Alt+S registers but
+        // never opens the window.
+        host.Hotkeys.Register("launcher.open", "功能检索", ModifierKeys.Alt, Key.S);
+        host.Hotkeys.HotkeyPressed += (_, e) =>
+        {
+            if (e.HotkeyId == "launcher.open")
             {
-                return _iconSource = null;
+                OpenWindow(host);
             }
-            try
-            {
-                var image = new BitmapImage();
-                image.BeginInit();
-                image.CacheOption = BitmapCacheOption.OnLoad;          // 加载时一次读完，不留着流
-                image.StreamSource = new MemoryStream(png);
-                // With only the width set, the height scales to keep the aspect ratio.
-                image.DecodePixelWidth = 32;                            // 只解码到 32px 宽，别把大图整张拉进内存
-                image.EndInit();
-                image.Freeze();                                         // 冻结后跨线程也能用
-                _iconSource = image;
-            }
-            catch
-            {
-                _iconSource = null;
-            }
-            return _iconSource;
-        }
+        };
     }
 
-    public int Score(string keyword)
-    {
-        // Lower scores rank higher: a name prefix gives 0, a name substring 1, a keyword or detail
-        // hit 2, and no match -1.
-        if (Name.StartsWith(keyword, StringComparison.OrdinalIgnoreCase))
-        {
-            return 0;
-        }
-        if (Name.Contains(keyword, StringComparison.OrdinalIgnoreCase))
-        {
-            return 1;
-        }
-        if (Keywords.Contains(keyword, StringComparison.OrdinalIgnoreCase)
-            || Detail.Contains(keyword, StringComparison.OrdinalIgnoreCase))
-        {
-            return 2;
-        }
-        return -1;
-    }
-
-    public void Open()
+    private static List<LauncherAlias> LoadAliases(IModuleHost host)
     {
         try
         {
-            // Command 条目交给 cmd.exe 的 start 去跑；
-            // 其余条目（本地路径或网址）交给 ShellExecute 按默认方式打开。
-            var startInfo = Kind == LauncherKind.Command
-                ? new ProcessStartInfo("cmd.exe", "/c start \"\" " + Target)
-                : new ProcessStartInfo(Target);
-            // ShellExecute is needed so URLs, folders and documents open with their associated
-            // handler; Process.Start in .NET defaults to false.
-            startInfo.UseShellExecute = true;
-            Process.Start(startInfo);
+            // A null result from the settings store and any exception while reading both fall back
+            // to an empty alias list, so bad stored data never blocks Initialize.
+            return host.Settings.Get(SettingsModuleId, AliasesKey, new List<LauncherAlias>()) ?? new List<LauncherAlias>();
         }
         catch
         {
-            // 打不开也不能让面板崩掉；吞掉
+            return new List<LauncherAlias>();
         }
     }
+
+    private static void SaveAliases(IModuleHost host, IReadOnlyList<LauncherAlias> aliases)
+    {
+        host.Settings.Set(SettingsModuleId, AliasesKey, aliases.ToList());
+        // Persist first, then push into the catalog, so the in-memory aliases match what was just
+        // saved.
+        LauncherCatalog.SetUserAliases(aliases);
+    }
+
+    private void ShowAliasManager(Window owner)
+    {
+        var host = _host;
+        if (host is null)
+        {
+            return;
+        }
+        var dialog = new AliasManagerWindow(LauncherCatalog.UserAliases, list => SaveAliases(host, list))
+        {
+            Owner = owner,
+        };
+        dialog.ShowDialog();
+    }
+
+    /// <summary>无主界面（不用 XAML）。功能检索是弹出小窗口</summary>
+    public override object? CreateMainView() => null;
+
+    public HomeCardInfo GetHomeCard()
+    {
+        return new HomeCardInfo("🔎", "功能检索", "输入关键词直接打开电脑里的程序与设置", 3,
+            "#FF8B7CFF", "系统", "", "");
+    }
+
+    public void OpenWindow(IModuleHost host)
+    {
+        // Keeps an earlier host if one is already set, so the alias manager still has a host when
+        // the window is opened before Initialize.
+        _host ??= host;
+        // A loaded window is reused: restored if minimized and brought to front, so repeated
+        // hotkey presses never stack windows.
+        if (_window is { IsLoaded: true })
+        {
+            if (_window.WindowState == WindowState.Minimized)
+                _window.WindowState = WindowState.Normal;
+            _window.Activate();
+            return;
+        }
+
+        _window = new LauncherWindow(host.ShowMainWindow,
+            ShowAliasManager,
+            host);
+        // Clearing the field on close lets the next OpenWindow build a fresh window instead of
+        // touching a closed one.
+        _window.Closed += (_, _) => _window = null;
+        _window.Show();
+        _window.Activate();
+    }
+
 }
