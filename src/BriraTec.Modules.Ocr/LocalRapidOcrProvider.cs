@@ -135,7 +135,7 @@ public sealed class LocalRapidOcrProvider : IOcrProvider, IDisposable
                 return null;
             }
             if (!_models.TryGetPaths(Language,
-                    out var detPath, out var longSidePath, out var shortSidePath, out var recPath))
+                    out var detPath, out var clsPath, out var recPath, out var keysPath))
             {
                 _lastError = "本地 OCR 模型不完整，请在 OCR 面板点击「下载模型」";
                 return null;
@@ -151,7 +151,7 @@ public sealed class LocalRapidOcrProvider : IOcrProvider, IDisposable
                     return null;
                 }
                 var engine = new RapidOcr();
-                engine.InitModels(detPath, longSidePath, shortSidePath, recPath, 0);
+                engine.InitModels(detPath, clsPath, recPath, keysPath, 0);
                 _engine = engine;
                 _lastError = null;
             }
