@@ -90,23 +90,23 @@ public static class BatchRenameEngine
             _ => name
         };
         // 6. 日期/序号
-        var dateParts = new List<string>();
-        var numberParts = new List<string>();
-        // Despite the names, dateParts holds everything placed before the base name and
-        // numberParts everything after it.
+        var leadingParts = new List<string>();
+        var trailingParts = new List<string>();
+        // leadingParts holds everything placed before the base name and trailingParts everything
+        // after it.
         if (options.AddDate)
-            (options.DateAtEnd ? numberParts : dateParts).Add(DateTime.Now.ToString(options.DateFormat));
+            (options.DateAtEnd ? trailingParts : leadingParts).Add(DateTime.Now.ToString(options.DateFormat));
         if (options.AddNumber)
         {
             // NumberStart 1, index 4, NumberDigits 3 gives "005"; digits below 1 are raised to 1,
             // and longer numbers are not cut.
             var number = (options.NumberStart + index).ToString("D" + Math.Max(1, options.NumberDigits));
-            (options.NumberAtEnd ? numberParts : dateParts).Add(number);
+            (options.NumberAtEnd ? trailingParts : leadingParts).Add(number);
         }
 
         // The separator only goes between parts: "2024-01-02", "report" and "01" give
         // "2024-01-02_report_01", and an empty base name leaves a trailing separator.
-        var full = string.Join(options.Separator, dateParts.Concat([name]).Concat(numberParts));
+        var full = string.Join(options.Separator, leadingParts.Concat([name]).Concat(trailingParts));
         // Prefix and suffix are added after the separator join and outside it, so they sit right
         // against the other parts.
         return options.Prefix + full + options.Suffix + ext;
