@@ -11,8 +11,8 @@ using Microsoft.Win32;
 namespace BriraTec.Modules.Rename;
 
 /// <summary>
-/// 批量重命名面板（模式A）：左侧规则 + 中间实时预览 + 右侧操作，对标 BulkRenameUtility。
-/// 执行后自动落快照，支持「撤销上一次」（H1）；改名使用 File.Move（D3）。
+/// 批量重命名面板：左侧规则 + 中间实时预览 + 右侧操作，对标 BulkRenameUtility。
+/// 执行后自动落快照，支持「撤销上一次」；改名使用 File.Move。
 /// </summary>
 public partial class RenamePanel : UserControl
 {

@@ -4,7 +4,7 @@ using System.Windows;
 
 namespace BriraTec.Modules.Rename;
 
-/// <summary>改名报告单弹窗 + 一键执行确认（D3 L2/L3）。</summary>
+/// <summary>改名报告单弹窗 + 一键执行确认。</summary>
 public partial class RenameReportDialog : Window
 {
     public bool Confirmed { get; private set; }
