@@ -292,7 +292,7 @@ public partial class EditorWindow : Window
                     var index = ShapeLayer.IndexOf(_selectedText);
                     if (index >= 0)
                     {
-                        var resized = (TextShape)_selectedText.Clone();
+                        var resized = _selectedText.Clone();
                         resized.FontSize = newSize;
                         ShapeLayer.Replace(index, resized);
                         _selectedText = resized;
@@ -878,7 +878,7 @@ public partial class EditorWindow : Window
             var index = ShapeLayer.IndexOf(_selectedText);
             if (index >= 0)
             {
-                var updated = (TextShape)_selectedText.Clone();
+                var updated = _selectedText.Clone();
                 updated.FontFamily = style.FontFamily;
                 updated.FontSize = style.FontSize;
                 updated.Weight = style.Bold ? FontWeights.Bold : FontWeights.Normal;
@@ -982,7 +982,7 @@ public partial class EditorWindow : Window
                     var index = ShapeLayer.IndexOf(_editingShape);
                     if (index >= 0)
                     {
-                        var updated = (TextShape)_editingShape.Clone();
+                        var updated = _editingShape.Clone();
                         updated.Text = content;
                         ShapeLayer.Replace(index, updated);
                         _selectedText = updated;
@@ -1098,7 +1098,7 @@ public partial class EditorWindow : Window
             return;
         }
 
-        var updated = (NumberBadgeShape)shape.Clone();
+        var updated = shape.Clone();
         updated.Number = newNumber;
         ShapeLayer.Replace(index, updated);
         Status($"编号已改为 {newNumber}");
