@@ -471,10 +471,9 @@ public partial class EditorWindow : Window
         }
 
         // 输入文字时不响应普通快捷键，让键盘给文本框用
-        var focused = Keyboard.FocusedElement;
         // The check happens after Escape, so Escape still cancels text input, while Space and Ctrl
         // shortcuts are left to the text box.
-        if (focused is TextBox or PasswordBox)
+        if (Keyboard.FocusedElement is TextBox or PasswordBox)
         {
             return;
         }
@@ -1270,10 +1269,9 @@ public partial class EditorWindow : Window
     internal void OnUndoClick(object sender, RoutedEventArgs e)
     {
         CommitActiveTextInput();
-        var shapeCount = ShapeLayer.Shapes.Count;
         // Annotation shapes are undone before bitmap steps regardless of the order they were made
         // in. Mosaic strokes can only be undone once the shape layer is empty.
-        if (shapeCount > 0)
+        if (ShapeLayer.Shapes.Count > 0)
         {
             ShapeLayer.Undo();
             Status("已撤销上一步标注");
