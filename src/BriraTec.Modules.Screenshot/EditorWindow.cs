@@ -292,7 +292,7 @@ public partial class EditorWindow : Window
                     var index = ShapeLayer.IndexOf(_selectedText);
                     if (index >= 0)
                     {
-                        var resized = (TextShape)_selectedText.Clone();
+                        var resized = _selectedText.Clone();
                         resized.FontSize = newSize;
                         ShapeLayer.Replace(index, resized);
                         _selectedText = resized;
@@ -471,10 +471,9 @@ public partial class EditorWindow : Window
         }
 
         // 输入文字时不响应普通快捷键，让键盘给文本框用
-        var focused = Keyboard.FocusedElement;
         // The check happens after Escape, so Escape still cancels text input, while Space and Ctrl
         // shortcuts are left to the text box.
-        if (focused is TextBox or PasswordBox)
+        if (Keyboard.FocusedElement is TextBox or PasswordBox)
         {
             return;
         }
@@ -878,7 +877,7 @@ public partial class EditorWindow : Window
             var index = ShapeLayer.IndexOf(_selectedText);
             if (index >= 0)
             {
-                var updated = (TextShape)_selectedText.Clone();
+                var updated = _selectedText.Clone();
                 updated.FontFamily = style.FontFamily;
                 updated.FontSize = style.FontSize;
                 updated.Weight = style.Bold ? FontWeights.Bold : FontWeights.Normal;
@@ -982,7 +981,7 @@ public partial class EditorWindow : Window
                     var index = ShapeLayer.IndexOf(_editingShape);
                     if (index >= 0)
                     {
-                        var updated = (TextShape)_editingShape.Clone();
+                        var updated = _editingShape.Clone();
                         updated.Text = content;
                         ShapeLayer.Replace(index, updated);
                         _selectedText = updated;
@@ -1098,7 +1097,7 @@ public partial class EditorWindow : Window
             return;
         }
 
-        var updated = (NumberBadgeShape)shape.Clone();
+        var updated = shape.Clone();
         updated.Number = newNumber;
         ShapeLayer.Replace(index, updated);
         Status($"编号已改为 {newNumber}");
@@ -1270,10 +1269,9 @@ public partial class EditorWindow : Window
     internal void OnUndoClick(object sender, RoutedEventArgs e)
     {
         CommitActiveTextInput();
-        var shapeCount = ShapeLayer.Shapes.Count;
         // Annotation shapes are undone before bitmap steps regardless of the order they were made
         // in. Mosaic strokes can only be undone once the shape layer is empty.
-        if (shapeCount > 0)
+        if (ShapeLayer.Shapes.Count > 0)
         {
             ShapeLayer.Undo();
             Status("已撤销上一步标注");
