@@ -22,9 +22,9 @@ public partial class ScheduledPowerWindow : Window
 
         // Prefill the clock fields with Beijing time 30 minutes ahead, e.g. 21:45 now gives 22:15,
         // and a late-evening now can roll DateBox to the next day.
-        var beijingNow = PowerScheduleService.NowInBeijing().AddMinutes(30);
-        DateBox.Text = beijingNow.ToString("yyyy-MM-dd");
-        TimeBox.Text = beijingNow.ToString("HH:mm");
+        var suggestedBeijingTime = PowerScheduleService.NowInBeijing().AddMinutes(30);
+        DateBox.Text = suggestedBeijingTime.ToString("yyyy-MM-dd");
+        TimeBox.Text = suggestedBeijingTime.ToString("HH:mm");
         // The list is filled on Loaded, after resources such as TextMuted can be resolved through
         // FindResource.
         Loaded += delegate { RefreshSchedules(); };
@@ -79,7 +79,7 @@ public partial class ScheduledPowerWindow : Window
                     "yyyy-MM-dd HH:mm",
                     CultureInfo.InvariantCulture,
                     DateTimeStyles.None,
-                    out var localDateTime))
+                    out var beijingDateTime))
             {
                 StatusText.Text = "日期和时间格式应为 yyyy-MM-dd 与 HH:mm。";
                 DateBox.Focus();
@@ -88,7 +88,7 @@ public partial class ScheduledPowerWindow : Window
 
             // The parsed text is taken as Beijing wall-clock time, not machine-local time; the
             // date part and the TimeOnly are both drawn from the same parsed value.
-            runAt = PowerScheduleService.FromBeijing(localDateTime, TimeOnly.FromDateTime(localDateTime));
+            runAt = PowerScheduleService.FromBeijing(beijingDateTime, TimeOnly.FromDateTime(beijingDateTime));
             // Require at least a 10-second lead so the job is not registered for a moment that has
             // already passed by the time the scheduler receives it.
             if (runAt <= PowerScheduleService.NowInBeijing().AddSeconds(10))
